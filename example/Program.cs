@@ -32,9 +32,8 @@ namespace CysaLia.PortalPeekXpnBridge.Example
             string file = Path.Combine(PeekLibrary.s_dir, PortalKey.For(zdo) + ".ppk");
             DateTime before = File.GetLastWriteTimeUtc(file);
             capturer.Update();
-            Console.WriteLine(File.GetLastWriteTimeUtc(file) != before
-                ? "Standing by " + args[2] + ": recorded " + Path.GetFileName(file)
-                : "Standing by " + args[2] + ": nothing recorded");
+            Console.WriteLine("Standing by " + args[2] + ": " +
+                (File.GetLastWriteTimeUtc(file) != before ? "recorded " + Path.GetFileName(file) : "nothing recorded"));
         }
     }
 }
