@@ -21,7 +21,8 @@ namespace CysaLia.PortalPeekXpnBridge.Example
             new GameObject().AddComponent<EnvMan>().m_dayFraction = args[1] == "night" ? 0f : 0.5f;
             ZDO zdo = new ZDO { m_tag = args[2], m_target = args.Length > 3 ? new ZDO { m_tag = args[3] } : null };
 
-            Peek peek = PeekLibrary.Get(PortalKey.For(zdo), 86400f);
+            string key = PortalKey.For(zdo);
+            Peek peek = PeekLibrary.Get(key, 86400f);
             Console.WriteLine("Through a portal to " + args[2] + ": " +
                 (peek == null ? "no recording" : peek.Seen + " (" + peek.FileName + ")"));
 
@@ -29,7 +30,7 @@ namespace CysaLia.PortalPeekXpnBridge.Example
             portal.AddComponent<ZNetView>().m_zdo = zdo;
             PeekCapturer capturer = new GameObject().AddComponent<PeekCapturer>();
             capturer.m_portals.Add(portal.AddComponent<PeekPortal>());
-            string file = Path.Combine(PeekLibrary.s_dir, PortalKey.For(zdo) + ".ppk");
+            string file = PeekLibrary.PathOf(key);
             DateTime before = File.GetLastWriteTimeUtc(file);
             capturer.Update();
             Console.WriteLine("Standing by " + args[2] + ": " +

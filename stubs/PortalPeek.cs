@@ -68,7 +68,7 @@ namespace PortalPeek
             if (key.Length > 0)
             {
                 string light = EnvMan.instance && EnvMan.IsNight() ? "night" : "day";
-                File.WriteAllText(Path.Combine(PeekLibrary.s_dir, key + ".ppk"), zdo.m_tag + " by " + light);
+                File.WriteAllText(PeekLibrary.PathOf(key), zdo.m_tag + " by " + light);
             }
         }
     }
@@ -93,11 +93,17 @@ namespace PortalPeek
         // The folder of recordings.
         public static string s_dir;
 
+        // Where the recording for a key is kept.
+        public static string PathOf(string key)
+        {
+            return Path.Combine(s_dir, key + ".ppk");
+        }
+
         // The recording stored under the key, or null where there is none or it is older than
         // maxAge seconds.
         public static Peek Get(string key, float maxAge)
         {
-            string path = Path.Combine(s_dir, key + ".ppk");
+            string path = PathOf(key);
             if (!File.Exists(path) || (DateTime.UtcNow - File.GetLastWriteTimeUtc(path)).TotalSeconds > maxAge)
             {
                 return null;

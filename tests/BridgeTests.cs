@@ -156,14 +156,14 @@ namespace CysaLia.PortalPeekXpnBridge.Tests
 
         private static bool Recorded(string key)
         {
-            return File.Exists(Path.Combine(PeekLibrary.s_dir, key + ".ppk"));
+            return File.Exists(PeekLibrary.PathOf(key));
         }
 
         private static void Write(params string[] keys)
         {
             foreach (string key in keys)
             {
-                File.WriteAllText(Path.Combine(PeekLibrary.s_dir, key + ".ppk"), key);
+                File.WriteAllText(PeekLibrary.PathOf(key), key);
             }
         }
 
