@@ -22,7 +22,7 @@ using UnityEngine;
 namespace CysaLia.PortalPeekXpnBridge
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("tboods.PortalPeek", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(PortalPeekGuid, BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "cysalia.portalpeek_xpn_bridge";
