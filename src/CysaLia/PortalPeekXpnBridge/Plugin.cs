@@ -51,7 +51,7 @@ namespace CysaLia.PortalPeekXpnBridge
 
         // Cached answers to "is there a recording for this key", trusted for
         // RecheckSeconds before the disk is checked again.
-        private static readonly Dictionary<string, (bool, float)> onDisk = new Dictionary<string, (bool, float)>();
+        private static readonly Dictionary<string, (bool Found, float CheckedAt)> onDisk = new Dictionary<string, (bool Found, float CheckedAt)>();
         /// <summary>
         /// Seconds of Time.time; a file written or removed shows up in lookups at most this long
         /// afterwards.
@@ -215,9 +215,9 @@ namespace CysaLia.PortalPeekXpnBridge
             float now = Time.time;
             // Both hits and misses are cached, so a portal with no recording costs at most one
             // disk check per key every five seconds.
-            if (onDisk.TryGetValue(key, out var seen) && now - seen.Item2 < RecheckSeconds)
+            if (onDisk.TryGetValue(key, out var seen) && now - seen.CheckedAt < RecheckSeconds)
             {
-                return seen.Item1;
+                return seen.Found;
             }
             // The ".ppk" name is assumed to match how Portal Peek names its recordings.
             bool found = File.Exists(Path.Combine(dir, key + ".ppk"));
